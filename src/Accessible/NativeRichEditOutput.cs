@@ -547,7 +547,7 @@ internal sealed class NativeRichEditOutput : Control
                 // Adding DLGC_WANTALLKEYS to the native answer makes the dialog manager send
                 // arrows, Enter and the like to the rich edit instead of using them for
                 // navigation.
-                message.Result = new nint(message.Result.ToInt64() | DlGcWantAllKeys);
+                message.Result = (nint)(message.Result.ToInt64() | DlGcWantAllKeys);
                 return;
             }
 

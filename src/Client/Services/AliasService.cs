@@ -9,14 +9,14 @@ namespace Frontier.Client.Services;
 
 public static partial class AliasService
 {
-    [GeneratedRegex("^[A-Za-z][A-Za-z0-9_-]{0,47}$", RegexOptions.CultureInvariant)]
-    private static partial Regex NamePattern();
+    private static readonly Regex NameRegex = new("^[A-Za-z][A-Za-z0-9_-]{0,47}$", RegexOptions.CultureInvariant);
+    private static Regex NamePattern() => NameRegex;
 
-    [GeneratedRegex(@"\$(?:\$|\*|[1-9]|.)", RegexOptions.CultureInvariant)]
-    private static partial Regex ParameterPattern();
+    private static readonly Regex ParameterRegex = new(@"\$(?:\$|\*|[1-9]|.)", RegexOptions.CultureInvariant);
+    private static Regex ParameterPattern() => ParameterRegex;
 
-    [GeneratedRegex("\"[^\"]*\"|'[^']*'|[^\\s]+", RegexOptions.CultureInvariant)]
-    private static partial Regex ArgumentPattern();
+    private static readonly Regex ArgumentRegex = new("\"[^\"]*\"|'[^']*'|[^\\s]+", RegexOptions.CultureInvariant);
+    private static Regex ArgumentPattern() => ArgumentRegex;
 
     public static string Validate(AliasDefinition alias)
     {
@@ -73,7 +73,7 @@ public static partial class AliasService
         }
 
         string arguments = split < 0 ? string.Empty : trimmed[(split + 1)..].Trim();
-        string[] words = [.. ArgumentPattern().Matches(arguments).Select(m => m.Value)];
+        string[] words = [.. ArgumentPattern().Matches(arguments).Cast<Match>().Select(m => m.Value)];
         string missing = null;
         string result = ParameterPattern().Replace(alias.Command, match =>
         {

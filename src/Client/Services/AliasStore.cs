@@ -32,7 +32,7 @@ public sealed class AliasStore
         {
             return [];
         }
-        await using FileStream file = File.OpenRead(path);
+        using FileStream file = File.OpenRead(path);
         List<AliasDefinition> aliases = await JsonSerializer.DeserializeAsync<List<AliasDefinition>>(file, Options) ?? [];
         foreach (AliasDefinition alias in aliases)
         {

@@ -141,6 +141,6 @@ public sealed partial class TkAccountCharacterSelector
             : "This account has multiple characters. Choose a character manually.");
     }
 
-    [GeneratedRegex(@"^(\d+)\.\s+(.+)$", RegexOptions.CultureInvariant)]
-    private static partial Regex NumberedChoicePattern();
+    private static readonly Regex NumberedChoiceRegex = new(@"^(\d+)\.\s+(.+)$", RegexOptions.CultureInvariant);
+    private static Regex NumberedChoicePattern() => NumberedChoiceRegex;
 }
