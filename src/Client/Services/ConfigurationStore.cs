@@ -9,4 +9,3 @@ public sealed class ConfigurationStore
 public sealed class WindowsCredentialStore { public StoredCredential? Read(Guid id) => null; }
 public sealed record StoredCredential(string Password);
 public static class DeferredTwilightSupport { public static Task ArchiveAsync(ClientConfiguration c, string a, string b, string d) => Task.CompletedTask; }
-public static class FrontierTextSoundDetector { public static bool Matches(string line, SoundTextTriggerDefinition t) => false; }
