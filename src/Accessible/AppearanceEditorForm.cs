@@ -307,9 +307,9 @@ public sealed class AppearanceEditorForm : Form
         if (_enableAnsi.Checked)
         {
             _preview.SelectionColor = Color.Red;
-            // The bold font only has to last while it is applied to the red run, so it is disposed
-            // when this block ends.
-            using var bold = new Font(_preview.Font, FontStyle.Bold);
+            // The bold font stays with the red run: Mono's RichTextBox measures its text with it
+            // later, so it is not disposed here.
+            var bold = new Font(_preview.Font, FontStyle.Bold);
             _preview.SelectionFont = bold;
             _preview.AppendText("ANSI red bold");
             // Restoring the normal font and colour before the last line keeps the bold red run

@@ -14,7 +14,7 @@ public sealed class GameLogService : IDisposable
     /// <summary>
     /// Strips OSC sequences ending in BEL or ESC backslash; applied after CSI removal.
     /// </summary>
-    private static readonly Regex OscPattern = new(@"\x1b\][^\x07]*(?:\x07|\x1b\\)", RegexOptions.Compiled);
+    private static readonly Regex OscPattern = new(@"\x1b\][^\x07\x1b]*(?:\x07|\x1b\\)", RegexOptions.Compiled);
     private readonly object _gate = new();
     private readonly StringBuilder _pending = new();
     private string? _gameName;

@@ -32,4 +32,45 @@ public static class SoundPackService
         await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(manifest, Options));
         File.Move(temporary, path, true);
     }
+
+    /// <summary>
+    /// A session's sound manifest: the personal pack's sounds.json where it exists, else the
+    /// installed one.
+    /// </summary>
+    public static string SessionManifestPath(string personalSoundsRoot, string installedSoundsRoot, string packId)
+    {
+        string personal = Path.Combine(personalSoundsRoot, packId, "sounds.json");
+        return File.Exists(personal) ? personal : Path.Combine(installedSoundsRoot, packId, "sounds.json");
+    }
+
+    /// <summary>
+    /// The sound file in the personal pack folder, else in the installed one, else null. A name
+    /// that would leave the pack folder (rooted, or with a ".." part) gives null.
+    /// </summary>
+    public static string? FindSoundFile(string personalSoundsRoot, string installedSoundsRoot, string packId, string fileName)
+    {
+        if (!IsValidPackId(packId) || string.IsNullOrWhiteSpace(fileName) || Path.IsPathRooted(fileName) ||
+            fileName.Split('/', '\\').Contains(".."))
+        {
+            return null;
+        }
+        foreach (string root in new[] { personalSoundsRoot, installedSoundsRoot })
+        {
+            try
+            {
+                string folder = Path.GetFullPath(Path.Combine(root, packId)) + Path.DirectorySeparatorChar;
+                string candidate = Path.GetFullPath(Path.Combine(folder, fileName));
+                if (candidate.StartsWith(folder, StringComparison.Ordinal) && File.Exists(candidate))
+                {
+                    return candidate;
+                }
+            }
+            catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                // A name with characters that no path may hold is not a sound file.
+                return null;
+            }
+        }
+        return null;
+    }
 }
