@@ -160,6 +160,22 @@ public class MainFormTests
     }
 
     [Fact]
+    public void OutputPastItsBoundDropsTheOldestRuns()
+    {
+        using var server = new LineServer();
+        var profile = ProgramHarness.Profile(server.Port);
+        using var app = new ProgramHarness(With(profile), profile.Id);
+        server.Accept();
+        for (var line = 0; line < 120; line++) server.Send(line.ToString("D3") + new string('x', 997) + "\r\n");
+
+        var text = string.Empty;
+        ProgramHarness.WaitUntil(() => (text = string.Concat(app.Private<System.Collections.IList>("_runs").Cast<object>()
+            .Select(run => (string)Property(run, "Text")))).EndsWith("119" + new string('x', 997) + "\n"), "the last line");
+        Assert.InRange(text.Length, 75_000, 100_000);
+        Assert.DoesNotContain("000x", text);
+    }
+
+    [Fact]
     public void TriggerLineAndGmcpMessagePlayThePacksSound()
     {
         using var server = new LineServer();
@@ -170,7 +186,7 @@ public class MainFormTests
             Directory.CreateDirectory(pack);
             File.WriteAllText(Path.Combine(pack, "sounds.json"), "{\"events\":{\"bell\":{\"sounds\":[\"bell.wav\"]}}," +
                 "\"textTriggers\":[{\"name\":\"Bell\",\"pattern\":\"bell rings\",\"matchType\":\"contains\",\"soundEvent\":\"bell\"}]}");
-            File.WriteAllBytes(Path.Combine(pack, "bell.wav"), Wave(1000, -1000));
+            SoundTests.WriteWave(Path.Combine(pack, "bell.wav"), 1000, -1000);
         });
         server.Accept();
         object? Playing() => app.Ui(() => typeof(SoundEffectPlayer).GetField("_player", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -181,17 +197,6 @@ public class MainFormTests
         var first = Playing();
         server.SendBytes([255, 250, 201, .. Encoding.UTF8.GetBytes("Frontier.Sound.Play {\"event\":\"bell\"}"), 255, 240]);
         ProgramHarness.WaitUntil(() => Playing() != first, "the GMCP message's sound");
-    }
-
-    private static byte[] Wave(params short[] samples)
-    {
-        var data = samples.SelectMany(BitConverter.GetBytes).ToArray();
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write(36 + data.Length); writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(22050); writer.Write(44100); writer.Write((short)2); writer.Write((short)16);
-        writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write(data.Length); writer.Write(data);
-        return stream.ToArray();
     }
 
     [Fact]

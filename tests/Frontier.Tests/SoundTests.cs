@@ -111,7 +111,8 @@ public sealed class SoundTests : IDisposable
     public void SamplesPlayedAtHalfMasterVolumeAreHalved()
     {
         short[] samples = [0, 1000, -1000, 32766, -32768, 2];
-        string path = WriteWave(samples);
+        string path = Path.Combine(_folder, "tone.wav");
+        WriteWave(path, samples);
         var player = new SoundEffectPlayer(new ClientConfiguration { MasterSoundVolumePercent = 50 });
 
         byte[]? played = player.Play(path);
@@ -124,7 +125,8 @@ public sealed class SoundTests : IDisposable
     [Fact]
     public void MutedConfigurationPlaysNothing()
     {
-        string path = WriteWave([1000, -1000]);
+        string path = Path.Combine(_folder, "tone.wav");
+        WriteWave(path, 1000, -1000);
 
         Assert.Null(new SoundEffectPlayer(new ClientConfiguration { SoundsMuted = true }).Play(path));
         Assert.Null(new SoundEffectPlayer(new ClientConfiguration { AllAudioSilenced = true }).Play(path));
@@ -133,9 +135,8 @@ public sealed class SoundTests : IDisposable
     /// <summary>
     /// A mono 8000 Hz 16-bit PCM WAV file with a 44-byte header.
     /// </summary>
-    private string WriteWave(short[] samples)
+    internal static void WriteWave(string path, params short[] samples)
     {
-        string path = Path.Combine(_folder, Guid.NewGuid().ToString("N") + ".wav");
         using var writer = new BinaryWriter(File.Create(path));
         writer.Write("RIFF".ToCharArray());
         writer.Write(36 + samples.Length * 2);
@@ -153,6 +154,5 @@ public sealed class SoundTests : IDisposable
         {
             writer.Write(sample);
         }
-        return path;
     }
 }
