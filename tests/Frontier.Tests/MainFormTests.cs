@@ -143,13 +143,8 @@ public class MainFormTests
         server.Send("Plain \x1b[1;31mbold red\x1b[0m\x1b[");
         server.Send("4munderlined\x1b[0m end\r\n");
 
-        var runs = new List<(string Text, Color? Foreground, FontStyle Style)>();
-        ProgramHarness.WaitUntil(() =>
-        {
-            runs = app.Private<System.Collections.IList>("_runs").Cast<object>().Select(run => (
-                (string)Property(run, "Text"), (Color?)Property(run, "Foreground"), (FontStyle)Property(run, "Style"))).ToList();
-            return string.Concat(runs.Select(r => r.Text)) == "Plain bold redunderlined end\n";
-        }, "the styled output");
+        var runs = Runs(app);
+        ProgramHarness.WaitUntil(() => string.Concat((runs = Runs(app)).Select(r => r.Text)) == "Plain bold redunderlined end\n", "the styled output");
         Assert.Equal(("bold red", Color.FromArgb(205, 0, 0), FontStyle.Bold), runs[1]);
         Assert.Equal(("underlined", (Color?)null, FontStyle.Underline), runs[2]);
         Assert.Equal((null, FontStyle.Regular), (runs[3].Foreground, runs[3].Style));
@@ -169,8 +164,7 @@ public class MainFormTests
         for (var line = 0; line < 120; line++) server.Send(line.ToString("D3") + new string('x', 997) + "\r\n");
 
         var text = string.Empty;
-        ProgramHarness.WaitUntil(() => (text = string.Concat(app.Private<System.Collections.IList>("_runs").Cast<object>()
-            .Select(run => (string)Property(run, "Text")))).EndsWith("119" + new string('x', 997) + "\n"), "the last line");
+        ProgramHarness.WaitUntil(() => (text = string.Concat(Runs(app).Select(run => run.Text))).EndsWith("119" + new string('x', 997) + "\n"), "the last line");
         Assert.InRange(text.Length, 75_000, 100_000);
         Assert.DoesNotContain("000x", text);
     }
@@ -211,6 +205,13 @@ public class MainFormTests
         server.Accept();
         ProgramHarness.WaitUntil(() => app.Status.StartsWith("Connected"), "the reconnection");
     }
+
+    /// <summary>
+    /// The main window's styled runs, read on its thread.
+    /// </summary>
+    private static List<(string Text, Color? Foreground, FontStyle Style)> Runs(ProgramHarness app) => app.Ui(() =>
+        app.Private<System.Collections.IList>("_runs").Cast<object>().Select(run => (
+            (string)Property(run, "Text"), (Color?)Property(run, "Foreground"), (FontStyle)Property(run, "Style"))).ToList());
 
     private static object Property(object target, string name) => target.GetType().GetProperty(name)!.GetValue(target)!;
 }
