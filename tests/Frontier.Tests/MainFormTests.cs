@@ -194,7 +194,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void UnexpectedCloseReconnects()
+    public void UnexpectedCloseReconnectsAndDisconnectingDoesNot()
     {
         using var server = new LineServer();
         var profile = ProgramHarness.Profile(server.Port);
@@ -204,6 +204,10 @@ public class MainFormTests
         server.CloseClient();
         server.Accept();
         ProgramHarness.WaitUntil(() => app.Status.StartsWith("Connected"), "the reconnection");
+
+        app.Menu("&Disconnect");
+        ProgramHarness.WaitUntil(() => app.Status == "Disconnected.", "the disconnection");
+        Assert.False(server.TryAccept(TimeSpan.FromSeconds(2)));
     }
 
     /// <summary>

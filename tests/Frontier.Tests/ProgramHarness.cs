@@ -187,7 +187,9 @@ internal sealed class LineServer : IDisposable
     /// <summary>
     /// Waits for the next connection and makes it the one Send writes to.
     /// </summary>
-    public void Accept() => Assert.True(_clients.TryTake(out _client, TimeSpan.FromSeconds(15)), "No client connected.");
+    public void Accept() => Assert.True(TryAccept(TimeSpan.FromSeconds(15)), "No client connected.");
+
+    public bool TryAccept(TimeSpan wait) => _clients.TryTake(out _client, wait);
 
     public void Send(string text)
     {

@@ -70,8 +70,7 @@ public sealed class SoundEffectPlayer
         {
             return null;
         }
-        double factor = Math.Clamp(_configuration.MasterSoundVolumePercent, 0, 100) / 100.0 *
-            (Math.Clamp(_configuration.EffectsVolumePercent, 0, 100) / 100.0);
+        double factor = _configuration.MasterSoundVolumePercent / 100.0 * (_configuration.EffectsVolumePercent / 100.0);
         Scale(bytes, dataOffset, dataLength, factor);
         lock (_gate)
         {

@@ -54,23 +54,8 @@ public static class SoundPackService
         {
             return null;
         }
-        foreach (string root in new[] { personalSoundsRoot, installedSoundsRoot })
-        {
-            try
-            {
-                string folder = Path.GetFullPath(Path.Combine(root, packId)) + Path.DirectorySeparatorChar;
-                string candidate = Path.GetFullPath(Path.Combine(folder, fileName));
-                if (candidate.StartsWith(folder, StringComparison.Ordinal) && File.Exists(candidate))
-                {
-                    return candidate;
-                }
-            }
-            catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
-            {
-                // A name with characters that no path may hold is not a sound file.
-                return null;
-            }
-        }
-        return null;
+        return new[] { personalSoundsRoot, installedSoundsRoot }
+            .Select(root => Path.Combine(root, packId, fileName))
+            .FirstOrDefault(File.Exists);
     }
 }
