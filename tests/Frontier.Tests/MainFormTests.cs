@@ -11,6 +11,17 @@ public class MainFormTests
 {
     private static ClientConfiguration With(params ConnectionProfile[] profiles) => new() { Profiles = [.. profiles] };
 
+    /// <summary>
+    /// Starts the program with one session on the server, opened at start by --profile.
+    /// </summary>
+    private static ProgramHarness OpenSession(LineServer server)
+    {
+        var profile = ProgramHarness.Profile(server.Port);
+        var app = new ProgramHarness(With(profile), profile.Id);
+        server.Accept();
+        return app;
+    }
+
     private static void StorePassword(string root, Guid profileId, string password)
         => new WindowsCredentialStore(Path.Combine(root, "Credentials")).Write(profileId, password);
 
@@ -99,9 +110,7 @@ public class MainFormTests
     public void TypedAliasReachesTheServerExpanded()
     {
         using var server = new LineServer();
-        var profile = ProgramHarness.Profile(server.Port);
-        using var app = new ProgramHarness(With(profile), profile.Id);
-        server.Accept();
+        using var app = OpenSession(server);
 
         app.Type("/alias greet say Hello, $1!");
         ProgramHarness.WaitUntil(() => app.Status == "Alias greet saved.", "the alias to be saved");
@@ -117,9 +126,7 @@ public class MainFormTests
     public void EditRequestRoundTripsThroughTheLocalEditor()
     {
         using var server = new LineServer();
-        var profile = ProgramHarness.Profile(server.Port);
-        using var app = new ProgramHarness(With(profile), profile.Id);
-        server.Accept();
+        using var app = OpenSession(server);
         server.Send("#$#mcp version: 2.1 to: 2.1\r\n");
         var key = server.LineWhere(line => line.StartsWith("#$#mcp authentication-key:")).Split(' ')[2];
         server.Send($"#$#dns-org-mud-moo-simpleedit-content {key} reference: \"note\" name: \"Note\" type: string-list content*: \"\" _data-tag: 7\r\n" +
@@ -137,9 +144,7 @@ public class MainFormTests
     public void ReceivedTextIsLoggedAndShownInStyledRuns()
     {
         using var server = new LineServer();
-        var profile = ProgramHarness.Profile(server.Port);
-        using var app = new ProgramHarness(With(profile), profile.Id);
-        server.Accept();
+        using var app = OpenSession(server);
         server.Send("Plain \x1b[1;31mbold red\x1b[0m\x1b[");
         server.Send("4munderlined\x1b[0m end\r\n");
 
@@ -158,9 +163,7 @@ public class MainFormTests
     public void OutputPastItsBoundDropsTheOldestRuns()
     {
         using var server = new LineServer();
-        var profile = ProgramHarness.Profile(server.Port);
-        using var app = new ProgramHarness(With(profile), profile.Id);
-        server.Accept();
+        using var app = OpenSession(server);
         for (var line = 0; line < 120; line++) server.Send(line.ToString("D3") + new string('x', 997) + "\r\n");
 
         var text = string.Empty;
