@@ -71,6 +71,7 @@ public sealed class MainForm : Form
         _input.AccessibleName = "Command";
         _input.Dock = DockStyle.Bottom;
         _input.Multiline = true;
+        _input.AcceptsTab = true;
         _input.KeyDown += Input_KeyDown;
         _status.AccessibleName = "Status";
         _status.AutoSize = false;
@@ -359,10 +360,15 @@ public sealed class MainForm : Form
         if (run.Text.Length == 0) return;
         _runs.Add(run);
         _outputCharacters += run.Text.Length;
-        AppendRun(run);
-        if (_outputCharacters <= MaximumOutputCharacters) return;
-
+        // Taken before the append, which moves the caret to the end, so a reader keeps their place.
         var view = _output.CaptureViewState();
+        AppendRun(run);
+        if (_outputCharacters <= MaximumOutputCharacters)
+        {
+            _output.RestoreViewState(view);
+            return;
+        }
+
         var removedCharacters = 0;
         while (_outputCharacters - removedCharacters > MaximumOutputCharacters * 3 / 4)
         {
@@ -460,6 +466,12 @@ public sealed class MainForm : Form
 
     private async void Input_KeyDown(object? sender, KeyEventArgs e)
     {
+        if (e.KeyCode == Keys.Tab)
+        {
+            e.SuppressKeyPress = true;
+            _output.FocusNative();
+            return;
+        }
         if (e.KeyCode != Keys.Enter || e.Modifiers != Keys.None) return;
         e.SuppressKeyPress = true;
         var line = _input.Text;

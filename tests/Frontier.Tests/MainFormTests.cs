@@ -173,6 +173,26 @@ public class MainFormTests
     }
 
     [Fact]
+    public void TabMovesIntoTheOutputWhereTheReadersCaretStaysWhileTextArrives()
+    {
+        using var server = new LineServer();
+        using var app = OpenSession(server);
+        var output = app.Private<Control>("_output");
+        server.Send("The first line.\r\n");
+        ProgramHarness.WaitUntil(() => Runs(app).Count > 0, "the first line");
+
+        app.Press(Keys.Tab);
+        Assert.True(app.Ui(() => (bool)Property(output, "NativeContainsFocus")));
+
+        // The reader puts the caret on the fifth character.
+        app.Ui(() => output.GetType().GetMethod("RestoreViewState")!.Invoke(output, [Activator.CreateInstance(output.GetType().GetNestedType("ViewState")!, 4, 4, 0, false)]));
+        server.Send("The second line.\r\n");
+        ProgramHarness.WaitUntil(() => Runs(app).Any(run => run.Text.Contains("second")), "the second line");
+        var view = app.Ui(() => output.GetType().GetMethod("CaptureViewState")!.Invoke(output, null)!);
+        Assert.Equal((4, 4), ((int)Property(view, "SelectionStart"), (int)Property(view, "SelectionEnd")));
+    }
+
+    [Fact]
     public void TriggerLineAndGmcpMessagePlayThePacksSound()
     {
         using var server = new LineServer();

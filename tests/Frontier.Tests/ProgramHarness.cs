@@ -95,9 +95,22 @@ internal sealed class ProgramHarness : IDisposable
 
     public void Type(string line) => Ui(() =>
     {
+        Find<TextBox>(Form, "Command").Text = line;
+        Press(Keys.Enter);
+    });
+
+    /// <summary>
+    /// A key pressed in the command line reaches KeyDown unless the window first takes it as a
+    /// dialog key, as it takes Tab to move on.
+    /// </summary>
+    public void Press(Keys key) => Ui(() =>
+    {
         var input = Find<TextBox>(Form, "Command");
-        input.Text = line;
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(input, [new KeyEventArgs(Keys.Enter)]);
+        var message = Message.Create(input.Handle, 0x0100, (IntPtr)(int)key, IntPtr.Zero);
+        if (!input.PreProcessMessage(ref message))
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(input, [new KeyEventArgs(key)]);
+        }
     });
 
     public T Private<T>(string field) => Ui(() => (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Form)!);
