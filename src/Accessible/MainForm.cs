@@ -346,13 +346,14 @@ public sealed class MainForm : Form
             else AddRun(run);
         }
         // The decoded text, so that an escape sequence split between two reads stays out of the log.
-        _gameLog.Append(plain.ToString());
-        if (_characterSelector.Process(plain.ToString()) is { } selection)
+        var decoded = plain.ToString();
+        _gameLog.Append(decoded);
+        if (_characterSelector.Process(decoded) is { } selection)
         {
             if (selection.Command is { } command) _ = SendAsync(command);
             Announce(selection.Message);
         }
-        PlayTriggeredSounds(plain.ToString());
+        PlayTriggeredSounds(decoded);
     }
 
     private void AddRun(OutputRun run)
