@@ -297,10 +297,13 @@ public sealed class AppearanceEditorForm : Form
         _preview.ForeColor = foreground;
         _preview.BackColor = background;
         var family = _fontFamily.SelectedItem as string ?? "Segoe UI";
+        var previousFont = _preview.Font;
         _preview.Font = new Font(family, decimal.ToSingle(_outputSize.Value));
         // Clear resets all text before the runs are appended again, so repeated updates never pile
         // up preview text.
         _preview.Clear();
+        // The first preview font is the form's own, which is not the preview's to dispose.
+        if (previousFont != Font) previousFont.Dispose();
         _preview.SelectionColor = foreground;
         _preview.SelectionBackColor = background;
         _preview.AppendText("Game output preview. ");

@@ -49,7 +49,7 @@ public sealed class AudioLevelsForm : Form
             layout.Controls.Add(muteBoxes[index], 0, index + 1); layout.SetColumnSpan(muteBoxes[index], 2);
         }
         NumericUpDown[] controls = [_master, _effects, _ambience];
-        string[] labels = ["&Overall sound percent", "Sound &effects percent", "Am&bience percent"];
+        string[] labels = ["&Overall sound percent", "Sound e&ffects percent", "Am&bience percent"];
         for (var index = 0; index < controls.Length; index++)
         {
             layout.Controls.Add(new Label { Text = labels[index], AutoSize = true }, 0, index + 5);

@@ -243,10 +243,10 @@ public sealed class SoundTriggerManagerForm : Form
         if (_triggers.SelectedItem is not EditorEntry entry) return;
         _name.Text = entry.Name;
         _pattern.Text = entry.Pattern;
-        _matchType.SelectedItem = entry.MatchType;
+        _matchType.SelectedIndex = _matchType.Items.IndexOf(entry.MatchType);
         // A match type not among MatchTypes falls back to the first one, exact line.
         if (_matchType.SelectedIndex < 0) _matchType.SelectedIndex = 0;
-        _soundEvent.SelectedItem = entry.SoundEvent;
+        _soundEvent.SelectedIndex = _soundEvent.Items.IndexOf(entry.SoundEvent);
         _ignoreCase.Checked = entry.IgnoreCase;
         _enabled.Checked = entry.Enabled;
     }
@@ -344,8 +344,21 @@ public sealed class SoundTriggerManagerForm : Form
     {
         // This replaces the whole trigger list, and the saved order is the order of _entries.
         // Added triggers go at the end.
+        var saved = _manifest.TextTriggers;
         _manifest.TextTriggers = _entries.Select(entry => entry.ToDefinition()).ToList();
-        await SoundPackService.SaveAsync(_manifestPath, _manifest);
+        try
+        {
+            await SoundPackService.SaveAsync(_manifestPath, _manifest);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The dialog stays open with the edits, and the manifest keeps its saved triggers.
+            _manifest.TextTriggers = saved;
+            MessageBox.Show(this, "The sound triggers could not be saved. " + ex.Message, "Save failed",
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+
         // The OK result is set only after the manifest has been written.
         DialogResult = DialogResult.OK;
         Close();

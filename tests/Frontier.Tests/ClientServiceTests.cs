@@ -23,7 +23,7 @@ public sealed class ClientServiceTests : IDisposable
 
     [Fact]
     public void AliasExpandsNumberedAllAndDollarParameters() => Assert.Equal(
-        new AliasExpansion(true, "get sword from 'old box'; say sword 'old box' extra for $5", null),
+        new AliasExpansion(true, "get sword from old box; say sword 'old box' extra for $5", null),
         AliasService.Expand("g sword 'old box' extra", [A("g", "get $1 from $2; say $* for $$5")], []));
 
     [Fact]

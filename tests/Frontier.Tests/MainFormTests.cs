@@ -217,6 +217,41 @@ public class MainFormTests
     }
 
     [Fact]
+    public void TriggerEditorSavesItsEditsAndKeepsThemWhenTheSaveFails()
+    {
+        using var server = new LineServer();
+        var profile = ProgramHarness.Profile(server.Port);
+        var manifest = string.Empty;
+        using var app = new ProgramHarness(With(profile), profile.Id, root =>
+        {
+            manifest = Path.Combine(root, "Sounds", "localmoo", "sounds.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
+            File.WriteAllText(manifest, "{\"events\":{\"bell\":{\"sounds\":[\"bell.wav\"]}}," +
+                "\"textTriggers\":[{\"name\":\"Bell\",\"pattern\":\"bell rings\",\"soundEvent\":\"bell\"}]}");
+        });
+        server.Accept();
+        app.Menu("&Game-wide sound triggers...");
+        var editor = app.Dialog<SoundTriggerManagerForm>();
+        app.Ui(() => ProgramHarness.Find<TextBox>(editor, "Incoming text pattern").Text = "bells ring");
+        app.Click(editor, "&Add or update trigger");
+        void Save() => app.Ui(() => editor.BeginInvoke(new Action(() => ProgramHarness.Find<Button>(editor, "&Save triggers").PerformClick())));
+
+        // A folder where the manifest belongs cannot be replaced by the saved file.
+        File.Delete(manifest);
+        Directory.CreateDirectory(manifest);
+        Save();
+        Form? error = null;
+        ProgramHarness.WaitUntil(() => (error = app.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Visible && form.Text == "Save failed"))) is not null, "the save error");
+        Assert.True(app.Ui(() => editor.Visible));
+        app.Ui(() => error!.Close());
+
+        Directory.Delete(manifest);
+        Save();
+        ProgramHarness.WaitUntil(() => app.Ui(() => editor.IsDisposed), "the editor to close");
+        Assert.Contains("bells ring", File.ReadAllText(manifest));
+    }
+
+    [Fact]
     public void UnexpectedCloseReconnectsAndDisconnectingDoesNot()
     {
         using var server = new LineServer();

@@ -73,7 +73,8 @@ public static partial class AliasService
         }
 
         string arguments = split < 0 ? string.Empty : trimmed[(split + 1)..].Trim();
-        string[] words = [.. ArgumentPattern().Matches(arguments).Cast<Match>().Select(m => m.Value)];
+        string[] words = [.. ArgumentPattern().Matches(arguments).Cast<Match>()
+            .Select(m => m.Value.Length > 1 && m.Value[0] is '"' or '\'' && m.Value[^1] == m.Value[0] ? m.Value[1..^1] : m.Value)];
         string missing = null;
         string result = ParameterPattern().Replace(alias.Command, match =>
         {

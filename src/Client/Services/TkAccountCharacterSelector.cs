@@ -138,7 +138,9 @@ public sealed partial class TkAccountCharacterSelector
             return new(characters[0].Number, $"Signing in as {characters[0].Character}.");
         return new(null, desired.Length > 0
             ? $"The account menu did not contain {desired}. Choose a character manually."
-            : "This account has multiple characters. Choose a character manually.");
+            : characters.Length == 0
+                ? "The account menu listed no characters. Choose a character manually."
+                : "This account has multiple characters. Choose a character manually.");
     }
 
     private static readonly Regex NumberedChoiceRegex = new(@"^(\d+)\.\s+(.+)$", RegexOptions.CultureInvariant);
