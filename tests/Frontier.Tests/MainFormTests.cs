@@ -22,6 +22,19 @@ public class MainFormTests
         return app;
     }
 
+    /// <summary>
+    /// Writes the personal localmoo pack's manifest, whose Bell trigger plays the bell event, and
+    /// returns the pack's folder.
+    /// </summary>
+    private static string WriteBellPack(string root)
+    {
+        var pack = Path.Combine(root, "Sounds", "localmoo");
+        Directory.CreateDirectory(pack);
+        File.WriteAllText(Path.Combine(pack, "sounds.json"), "{\"events\":{\"bell\":{\"sounds\":[\"bell.wav\"]}}," +
+            "\"textTriggers\":[{\"name\":\"Bell\",\"pattern\":\"bell rings\",\"matchType\":\"contains\",\"soundEvent\":\"bell\"}]}");
+        return pack;
+    }
+
     private static void StorePassword(string root, Guid profileId, string password)
         => new WindowsCredentialStore(Path.Combine(root, "Credentials")).Write(profileId, password);
 
@@ -197,14 +210,7 @@ public class MainFormTests
     {
         using var server = new LineServer();
         var profile = ProgramHarness.Profile(server.Port);
-        using var app = new ProgramHarness(With(profile), profile.Id, root =>
-        {
-            var pack = Path.Combine(root, "Sounds", "localmoo");
-            Directory.CreateDirectory(pack);
-            File.WriteAllText(Path.Combine(pack, "sounds.json"), "{\"events\":{\"bell\":{\"sounds\":[\"bell.wav\"]}}," +
-                "\"textTriggers\":[{\"name\":\"Bell\",\"pattern\":\"bell rings\",\"matchType\":\"contains\",\"soundEvent\":\"bell\"}]}");
-            SoundTests.WriteWave(Path.Combine(pack, "bell.wav"), 1000, -1000);
-        });
+        using var app = new ProgramHarness(With(profile), profile.Id, root => SoundTests.WriteWave(Path.Combine(WriteBellPack(root), "bell.wav"), 1000, -1000));
         server.Accept();
         object? Playing() => app.Ui(() => typeof(SoundEffectPlayer).GetField("_player", BindingFlags.Instance | BindingFlags.NonPublic)!
             .GetValue(app.Private<SoundEffectPlayer>("_player")));
@@ -222,13 +228,7 @@ public class MainFormTests
         using var server = new LineServer();
         var profile = ProgramHarness.Profile(server.Port);
         var manifest = string.Empty;
-        using var app = new ProgramHarness(With(profile), profile.Id, root =>
-        {
-            manifest = Path.Combine(root, "Sounds", "localmoo", "sounds.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
-            File.WriteAllText(manifest, "{\"events\":{\"bell\":{\"sounds\":[\"bell.wav\"]}}," +
-                "\"textTriggers\":[{\"name\":\"Bell\",\"pattern\":\"bell rings\",\"soundEvent\":\"bell\"}]}");
-        });
+        using var app = new ProgramHarness(With(profile), profile.Id, root => manifest = Path.Combine(WriteBellPack(root), "sounds.json"));
         server.Accept();
         app.Menu("&Game-wide sound triggers...");
         var editor = app.Dialog<SoundTriggerManagerForm>();
