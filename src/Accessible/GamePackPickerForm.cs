@@ -1,6 +1,5 @@
 using System.Windows.Forms;
-using FrontierClientConnectionProfile = Frontier.Client.Models.ConnectionProfile;
-using FrontierInstalledGamePack = Frontier.Client.Models.InstalledGamePack;
+using Frontier.Client.Models;
 
 namespace Frontier.Accessible;
 
@@ -17,7 +16,7 @@ public sealed class GamePackPickerForm : Form
 		Dock = DockStyle.Fill
 	};
 
-	public GamePackPickerForm(IEnumerable<FrontierInstalledGamePack> packs)
+	public GamePackPickerForm(IEnumerable<InstalledGamePack> packs)
 	{
 		Text = "Choose a game";
 		StartPosition = FormStartPosition.CenterParent;
@@ -33,7 +32,7 @@ public sealed class GamePackPickerForm : Form
 
 		var continueButton = new Button { Text = "Continue", AutoSize = true, DialogResult = DialogResult.OK };
 		var cancelButton = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
-		var panel = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Padding = new Padding(12), MinimumSize = new System.Drawing.Size(380, 0) };
+		var panel = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Padding = new Padding(12), MinimumSize = new Size(380, 0) };
 		panel.Controls.Add(new Label { Text = "&Game", AutoSize = true }, 0, 0);
 		panel.Controls.Add(_packs, 1, 0);
 		panel.Controls.Add(continueButton, 0, 1);
@@ -48,10 +47,10 @@ public sealed class GamePackPickerForm : Form
 	/// A non-pack selection, meaning the custom entry, returns an empty profile for the caller to
 	/// fill in.
 	/// </summary>
-	public FrontierClientConnectionProfile CreateProfile()
+	public ConnectionProfile CreateProfile()
 	{
-		return _packs.SelectedItem is FrontierInstalledGamePack pack
+		return _packs.SelectedItem is InstalledGamePack pack
 			? pack.Connection.CreateProfile(pack.Id)
-			: new FrontierClientConnectionProfile();
+			: new ConnectionProfile();
 	}
 }

@@ -1,6 +1,5 @@
 using Frontier.Client.Services;
 using System.Windows.Forms;
-using FrontierSimpleEditRequest = Frontier.Client.Services.SimpleEditRequest;
 
 namespace Frontier.Accessible;
 
@@ -12,13 +11,13 @@ public sealed class LocalEditorForm : Form
 {
 	private readonly TextBox _editor = new();
 
-	public LocalEditorForm(FrontierSimpleEditRequest request, System.Drawing.Font editorFont, System.Drawing.Color foreground, System.Drawing.Color background)
+	public LocalEditorForm(SimpleEditRequest request, Font editorFont, Color foreground, Color background)
 	{
 		Request = request;
 		Text = string.IsNullOrWhiteSpace(request.Name) ? "Frontier local editor" : request.Name;
 		Width = 850;
 		Height = 650;
-		MinimumSize = new System.Drawing.Size(520, 360);
+		MinimumSize = new Size(520, 360);
 		StartPosition = FormStartPosition.CenterParent;
 
 		var typeLabel = new Label
@@ -90,6 +89,6 @@ public sealed class LocalEditorForm : Form
 		};
 	}
 
-	public FrontierSimpleEditRequest Request { get; }
+	public SimpleEditRequest Request { get; }
 	public string EditedContent => _editor.Text;
 }
