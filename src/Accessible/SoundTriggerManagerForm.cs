@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Frontier.Client.Models;
 using Frontier.Client.Services;
 

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Frontier.Client.Models;
 
 namespace Frontier.Client.Services;
 
-public static partial class AliasService
+public static class AliasService
 {
     private static readonly Regex NameRegex = new("^[A-Za-z][A-Za-z0-9_-]{0,47}$", RegexOptions.CultureInvariant);
     private static Regex NamePattern() => NameRegex;

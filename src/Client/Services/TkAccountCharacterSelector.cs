@@ -5,7 +5,7 @@ namespace Frontier.Client.Services;
 
 public sealed record CharacterSelectionResult(string? Command, string Message);
 
-public sealed partial class TkAccountCharacterSelector
+public sealed class TkAccountCharacterSelector
 {
     private readonly StringBuilder _partialLine = new();
     private readonly List<(string Number, string Character)> _characters = [];
