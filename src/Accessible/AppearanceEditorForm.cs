@@ -60,7 +60,7 @@ public sealed class AppearanceEditorForm : Form
         _inputPaneHeight.Increment = 10;
         // Clamped because assigning a value outside Minimum and Maximum throws; a stored height of
         // 20 shows as 60, and one of 900 shows as 600.
-        _inputPaneHeight.Value = Math.Clamp(Settings.InputPaneHeight, 60, 600);
+        _inputPaneHeight.Value = Math.Clamp(Settings.InputPaneHeight, _inputPaneHeight.Minimum, _inputPaneHeight.Maximum);
         _outputSize.ValueChanged += (_, _) => UpdatePreview();
         _inputSize.ValueChanged += (_, _) => UpdatePreview();
 
@@ -101,7 +101,7 @@ public sealed class AppearanceEditorForm : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // Row 9 holds the preview and is the only percent row, so it takes all spare height when
         // the dialog is resized; the others size to their content.
-        for (var row = 0; row < 11; row++)
+        for (var row = 0; row < layout.RowCount; row++)
         {
             layout.RowStyles.Add(row == 9 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
         }

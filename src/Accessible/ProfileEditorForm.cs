@@ -47,8 +47,8 @@ public sealed class ProfileEditorForm : Form
         _soundPack.Text = Profile.SoundPackId;
         // Clamp keeps out-of-range stored ports from throwing when assigned to a NumericUpDown
         // limited to 0–65535.
-        _standardPort.Minimum = 0; _standardPort.Maximum = 65535; _standardPort.Value = Math.Clamp(Profile.StandardPort, 0, 65535);
-        _tlsPort.Minimum = 0; _tlsPort.Maximum = 65535; _tlsPort.Value = Math.Clamp(Profile.TlsPort, 0, 65535);
+        _standardPort.Minimum = 0; _standardPort.Maximum = 65535; _standardPort.Value = Math.Clamp(Profile.StandardPort, _standardPort.Minimum, _standardPort.Maximum);
+        _tlsPort.Minimum = 0; _tlsPort.Maximum = 65535; _tlsPort.Value = Math.Clamp(Profile.TlsPort, _tlsPort.Minimum, _tlsPort.Maximum);
         _useTls.Text = "Use encrypted &TLS connection";
         _useTls.Checked = Profile.UseTls;
         // The password comes from the credential store, not the profile. A missing entry shows as
