@@ -302,17 +302,17 @@ public sealed class SoundTriggerManagerForm : Form
 
         var current = _triggers.SelectedItem as EditorEntry;
         // Nothing is selected, so this is a new trigger and it gets a fresh Id.
-        var editor = current ?? new EditorEntry { Id = Guid.NewGuid() };
-        editor.CopyFrom(trigger);
+        var entry = current ?? new EditorEntry { Id = Guid.NewGuid() };
+        entry.CopyFrom(trigger);
 
         if (current == null)
         {
-            _entries.Add(editor);
+            _entries.Add(entry);
         }
 
         // IndexOf finds the entry by reference, so the edited or added entry stays selected after
         // the list is rebuilt.
-        RefreshTriggers(_entries.IndexOf(editor));
+        RefreshTriggers(_entries.IndexOf(entry));
     }
 
     private void RemoveSelected()
