@@ -31,7 +31,6 @@ public sealed class ProfileEditorForm : Form
         Width = 540; Height = 570;
         MinimumSize = new Size(480, 510);
         StartPosition = FormStartPosition.CenterParent;
-        var storedPassword = credentialStore.Read(Profile.Id);
 
         _name.Text = Profile.Name;
         // An empty game name falls back to the profile name, so the required-field check on save
@@ -53,7 +52,7 @@ public sealed class ProfileEditorForm : Form
         _useTls.Checked = Profile.UseTls;
         // The password comes from the credential store, not the profile. A missing entry shows as
         // an empty box.
-        _username.Text = Profile.Username; _characterName.Text = string.IsNullOrWhiteSpace(Profile.CharacterName) ? Profile.Username : Profile.CharacterName; _password.Text = storedPassword?.Password ?? string.Empty;
+        _username.Text = Profile.Username; _characterName.Text = string.IsNullOrWhiteSpace(Profile.CharacterName) ? Profile.Username : Profile.CharacterName; _password.Text = credentialStore.Read(Profile.Id)?.Password ?? string.Empty;
         _password.UseSystemPasswordChar = true;
         _autoLogin.Text = "Sign in &automatically";
         _autoLogin.Checked = Profile.AutoLogin;
